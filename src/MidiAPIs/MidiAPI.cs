@@ -198,7 +198,7 @@ namespace MidiAPIs
         private static extern uint midiOutGetDevCaps(
             [MarshalAs( UnmanagedType.U4 )] uint uDeviceID,
             // MIDIOUTCAPS* _again
-            int lpMidiOutCaps,
+            IntPtr lpMidiOutCaps,
             [MarshalAs( UnmanagedType.U4 )] uint cbMidiOutCaps );
 
         [DllImport( "winmm.dll", CallingConvention = CallingConvention.StdCall,
@@ -207,7 +207,7 @@ namespace MidiAPIs
         private static extern uint midiInGetDevCaps(
             [MarshalAs( UnmanagedType.U4 )] uint uDeviceID,
             // MIDIINCAPS* _again
-            int lpMidiInCaps,
+            IntPtr lpMidiInCaps,
             [MarshalAs( UnmanagedType.U4 )] uint cbMidiInCaps );
 
         // Midi Out functions
@@ -716,7 +716,7 @@ namespace MidiAPIs
             // such as an empty name and zero ids.
             uint res = midiOutGetDevCaps(
                 (uint)id,
-                ptr.ToInt32(),
+                ptr,
                 (uint)Marshal.SizeOf( typeof( MIDIOUTCAPS ) )
             );
 
@@ -740,7 +740,7 @@ namespace MidiAPIs
 
             uint res = midiInGetDevCaps(
                 (uint)id,
-                ptr.ToInt32(),
+                ptr,
                 (uint)Marshal.SizeOf( typeof( MIDIINCAPS ) )
                 );
 
