@@ -584,8 +584,9 @@ namespace TorviTia
                         {
                             BeatMax = Bpm_B;
                             // Bpm_M is the denominator as a power of two. Exponent 2, a quarter
-                            // note, gives ClockMax = SmfDivision, and exponent 3 gives half of it.
-                            ClockMax = SmfDivision / (Bpm_M - 1);
+                            // note, gives ClockMax = SmfDivision, exponent 3 gives half of it, and
+                            // exponent 1, a half note, twice it.
+                            ClockMax = (uint)(SmfDivision * 4) >> (int)Bpm_M;
                         }
                         break;
 

@@ -158,5 +158,21 @@ namespace TorviTia.Tests
                 form.Close();
             }
         }
+
+        [Fact]
+        public void ATimeSignatureInHalvesPlaysToTheEnd()
+        {
+            Form1 form = Start();
+            try
+            {
+                SelectFile(form, WriteFile("halves.dat", Smf(0, "00 FF 58 04 02 01 18 08 00 90 3C 64 60 80 3C 00 00 FF 2F 00")));
+                Update(form);
+                Assert.Contains("Loopback MIDI: 80 3C 00", Log());
+            }
+            finally
+            {
+                form.Close();
+            }
+        }
     }
 }
