@@ -20,7 +20,7 @@ namespace MidiAPIs
             IntPtr hMidiIn,
             uint wMsg,
             uint dwInstance,
-            uint dwParam1,
+            IntPtr dwParam1,
             uint dwParam2
         );
 
@@ -560,13 +560,12 @@ namespace MidiAPIs
             return ret;
         }
 
-        public byte[] GetByteLongMsg( uint dwParam )
+        public byte[] GetByteLongMsg( IntPtr dwParam )
         {
             MIDIHDR mhdr = new MIDIHDR();
-            // dwParam has to be the MIDIHDR address from MIM_LONGDATA; it is a 32-bit value, so
-            // this only works in a 32-bit process.
+            // dwParam has to be the MIDIHDR address from MIM_LONGDATA.
             mhdr = (MIDIHDR)Marshal.PtrToStructure(
-                (IntPtr)dwParam,
+                dwParam,
                 typeof( MIDIHDR )
             );
 
