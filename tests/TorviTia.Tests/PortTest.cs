@@ -13,7 +13,7 @@ namespace TorviTia.Tests
 {
     /// <summary>
     /// Points the winmm stand-in at a log file of this test's own, with the stand-in's default
-    /// ports. The folder stays: Mono's file dialog opens at the folder it last used.
+    /// ports.
     /// </summary>
     public abstract class PortTest
     {
@@ -22,6 +22,9 @@ namespace TorviTia.Tests
         protected PortTest()
         {
             Directory.CreateDirectory(Dir);
+            // Mono's file dialog opens at the folder it last used, or where that is gone at the
+            // Desktop, and then refuses any name typed if the Desktop folder does not exist.
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
             ClearLog();
             Environment.SetEnvironmentVariable("WINMM_MIDI_LOG", Path.Combine(Dir, "midi.log"));
             Environment.SetEnvironmentVariable("WINMM_MIDI_PORTS", null);
