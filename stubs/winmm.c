@@ -7,7 +7,12 @@
  * number, and what output port N receives reaches input port N when that is open and started.
  * What an output port receives, and its open, reset and close, go one line each into the file
  * named by WINMM_MIDI_LOG, when set.
+ * A long message is logged and looped back at once, but its header is marked done on a thread of
+ * its own once its bytes would have crossed a MIDI cable, as a device's driver does after
+ * midiOutLongMsg has returned.
  * Multimedia timer: timeSetEvent runs its handler on a thread of its own.
+ * As in winmm.dll, the caps functions are exported in their wide form only (the ANSI form is not
+ * needed here).
  * Structs are laid out as MidiAPI.cs declares them.
  */
 #include <pthread.h>
@@ -22,10 +27,12 @@
 #define MMSYSERR_BADDEVICEID 2
 #define MMSYSERR_INVALHANDLE 5
 #define MMSYSERR_NOMEM 7
+#define MMSYSERR_INVALPARAM 11
 #define MIDIERR_UNPREPARED 64
 #define TIMERR_NOCANDO 97
 #define MHDR_DONE 1
 #define MHDR_PREPARED 2
+#define MHDR_INQUEUE 4
 #define CALLBACK_TYPEMASK 0x00070000
 #define CALLBACK_FUNCTION 0x00030000
 #define MIM_DATA 0x3C3
@@ -227,7 +234,7 @@ uint32_t midiOutGetNumDevs(void)
     return port_count();
 }
 
-uint32_t midiOutGetDevCaps(uint32_t id, MIDIOUTCAPS *caps, uint32_t size)
+uint32_t midiOutGetDevCapsW(uint32_t id, MIDIOUTCAPS *caps, uint32_t size)
 {
     (void)size;
     MIDIINCAPS in = { 0 };
@@ -285,6 +292,17 @@ uint32_t midiOutPrepareHeader(void *handle, MIDIHDR *hdr, uint32_t size)
     return MMSYSERR_NOERROR;
 }
 
+/* Marks a long message's header done after 320 us a byte, the time it takes at 31250 baud. */
+static void *long_msg_done(void *arg)
+{
+    MIDIHDR *hdr = arg;
+    uint64_t ns = (uint64_t)hdr->dwBufferLength * 320000;
+    struct timespec wire = { (time_t)(ns / 1000000000), (long)(ns % 1000000000) };
+    nanosleep(&wire, NULL);
+    __atomic_store_n(&hdr->dwFlags, (hdr->dwFlags & ~MHDR_INQUEUE) | MHDR_DONE, __ATOMIC_RELEASE);
+    return NULL;
+}
+
 uint32_t midiOutLongMsg(void *handle, MIDIHDR *hdr, uint32_t size)
 {
     (void)size;
@@ -293,7 +311,10 @@ uint32_t midiOutLongMsg(void *handle, MIDIHDR *hdr, uint32_t size)
     if (!(hdr->dwFlags & MHDR_PREPARED)) return MIDIERR_UNPREPARED;
     log_port(id, NULL, hdr->lpData, hdr->dwBufferLength);
     loop_back(id, 0, hdr->lpData, hdr->dwBufferLength);
-    hdr->dwFlags |= MHDR_DONE;
+    hdr->dwFlags = (hdr->dwFlags & ~MHDR_DONE) | MHDR_INQUEUE;
+    pthread_t thread;
+    if (pthread_create(&thread, NULL, long_msg_done, hdr) != 0) long_msg_done(hdr);
+    else pthread_detach(thread);
     return MMSYSERR_NOERROR;
 }
 
@@ -314,7 +335,7 @@ uint32_t midiInGetNumDevs(void)
     return port_count();
 }
 
-uint32_t midiInGetDevCaps(uint32_t id, MIDIINCAPS *caps, uint32_t size)
+uint32_t midiInGetDevCapsW(uint32_t id, MIDIINCAPS *caps, uint32_t size)
 {
     (void)size;
     memset(caps, 0, sizeof *caps);
@@ -388,6 +409,7 @@ uint32_t midiInUnprepareHeader(void *handle, MIDIHDR *hdr, uint32_t size)
 {
     (void)size;
     if (!in_port(handle)) return MMSYSERR_INVALHANDLE;
+    if (!hdr) return MMSYSERR_INVALPARAM;
     hdr->dwFlags &= ~(MHDR_PREPARED | MHDR_DONE);
     return MMSYSERR_NOERROR;
 }

@@ -193,7 +193,7 @@ namespace MidiAPIs
         private static extern uint midiInGetNumDevs();
 
         [DllImport( "winmm.dll", CallingConvention = CallingConvention.StdCall,
-            ExactSpelling = false, SetLastError = true )]
+            CharSet = CharSet.Unicode, ExactSpelling = false, SetLastError = true )]
         [return: MarshalAs( UnmanagedType.U4 )]
         private static extern uint midiOutGetDevCaps(
             [MarshalAs( UnmanagedType.U4 )] uint uDeviceID,
@@ -202,7 +202,7 @@ namespace MidiAPIs
             [MarshalAs( UnmanagedType.U4 )] uint cbMidiOutCaps );
 
         [DllImport( "winmm.dll", CallingConvention = CallingConvention.StdCall,
-            ExactSpelling = false, SetLastError = true )]
+            CharSet = CharSet.Unicode, ExactSpelling = false, SetLastError = true )]
         [return: MarshalAs( UnmanagedType.U4 )]
         private static extern uint midiInGetDevCaps(
             [MarshalAs( UnmanagedType.U4 )] uint uDeviceID,
@@ -285,7 +285,7 @@ namespace MidiAPIs
         [return: MarshalAs( UnmanagedType.U4 )]
         private static extern uint midiOutLongMsg(
             [MarshalAs( UnmanagedType.SysUInt )] IntPtr hMidiOut,
-            ref MIDIHDR lpMidiOutHdr,
+            [MarshalAs( UnmanagedType.SysUInt )] IntPtr lpMidiOutHdr,
             [MarshalAs( UnmanagedType.U4 )] uint uSize );
 
         [DllImport( "winmm.dll", CallingConvention = CallingConvention.StdCall,
@@ -301,7 +301,7 @@ namespace MidiAPIs
         [return: MarshalAs( UnmanagedType.U4 )]
         private static extern uint midiOutUnprepareHeader(
             [MarshalAs( UnmanagedType.SysUInt )] IntPtr hMidiOut,
-            ref MIDIHDR lpMidiOutHdr,
+            [MarshalAs( UnmanagedType.SysUInt )] IntPtr lpMidiOutHdr,
             [MarshalAs( UnmanagedType.U4 )] uint uSize );
 
         [DllImport( "winmm.dll", CallingConvention = CallingConvention.StdCall,
@@ -325,7 +325,7 @@ namespace MidiAPIs
         [return: MarshalAs( UnmanagedType.U4 )]
         private static extern uint midiInUnprepareHeader(
             [MarshalAs( UnmanagedType.SysUInt )] IntPtr hMidiIn,
-            ref MIDIHDR lpMidiInHdr,
+            [MarshalAs( UnmanagedType.SysUInt )] IntPtr lpMidiInHdr,
             [MarshalAs( UnmanagedType.U4 )] uint uSize );
 
         //---------------------------------
@@ -333,6 +333,8 @@ namespace MidiAPIs
         //---------------------------------
 
         private byte[]    midiInBuffer = new byte[BUFSIZE];
+        private GCHandle  midiInBufferHandle; // pins midiInBuffer while the driver holds it
+        private IntPtr    midiInHeader = IntPtr.Zero; // MIDIHDR given to the driver
         private IntPtr    hMidiOut = IntPtr.Zero; // MIDIOUT HANDLE
         private IntPtr    hMidiIn = IntPtr.Zero; // MIDIIN HANDLE
         /// <summary>
@@ -495,6 +497,7 @@ namespace MidiAPIs
             // Pinned so the GC cannot move the bytes while the driver reads them through lpData;
             // it is freed only after the unprepare call.
             GCHandle dataHandle = GCHandle.Alloc( message, GCHandleType.Pinned );
+            IntPtr headerPtr = IntPtr.Zero;
             try
             {
                 header.lpData = dataHandle.AddrOfPinnedObject();
@@ -503,7 +506,9 @@ namespace MidiAPIs
 
                 // The header is marshalled by ref as a copy, so dwFlags here is what came back
                 // from the call, not a live view of the driver's memory.
-                midiOutPrepareHeader( hMidiOut, ref header, size );
+                uint res = midiOutPrepareHeader( hMidiOut, ref header, size );
+                // A failed prepare, as with no port open, never sets the prepared flag.
+                if( MMSYSERR_NOERROR != res )return;
 
                 // waiting for preparing
                 while( ( header.dwFlags & MHDR_PREPARED ) != MHDR_PREPARED )
@@ -511,20 +516,25 @@ namespace MidiAPIs
                     System.Threading.Thread.Sleep( 1 ); // 1ms-sleep
                 }
 
-                midiOutLongMsg( hMidiOut, ref header, size );
+                // The driver marks the header DONE after the call has returned, so it is given a
+                // copy in unmanaged memory that stays put until then, and the flags are read there.
+                headerPtr = midiHdrToIntPtr( header );
+                res = midiOutLongMsg( hMidiOut, headerPtr, size );
 
-                // waiting for sending
-                while( ( header.dwFlags & MHDR_DONE ) != MHDR_DONE )
+                // waiting for sending; a header the driver refused is never marked DONE
+                while( MMSYSERR_NOERROR == res && ( Marshal.ReadInt32( headerPtr,
+                    Marshal.OffsetOf( typeof( MIDIHDR ), "dwFlags" ).ToInt32() ) & MHDR_DONE ) != MHDR_DONE )
                 {
                     System.Threading.Thread.Sleep( 1 ); // 1ms-sleep
                 }
 
                 // Unprepare has to run before the pin is released, or the driver could keep an
                 // address the GC is free to move.
-                midiOutUnprepareHeader( hMidiOut, ref header, size );
+                midiOutUnprepareHeader( hMidiOut, headerPtr, size );
             }
             finally
             {
+                Marshal.FreeHGlobal( headerPtr );
                 dataHandle.Free();
             }
         }
@@ -535,13 +545,15 @@ namespace MidiAPIs
             // Only the high nibble is tested, so channel numbers are ignored when choosing the
             // length.
             byte st = (byte)( dwParam & 0xF0 );
+            byte status = (byte)dwParam;
 
-            // Every 0xF0..0xFF status is treated as a single byte here.
-            if( 0xF0 == st ) // EndOfMessage
+            // A 0xF0..0xFF status is a single byte, but for MTC quarter frame (F1) and song select
+            // (F3) with one data byte, and song position (F2) with two.
+            if( ( 0xF0 == st ) && ( ( status < 0xF1 ) || ( 0xF3 < status ) ) ) // EndOfMessage
             {
                 size = 1;
             }
-            else if( ( 0xC0 == st ) || ( 0xD0 == st ) ) // 2 Byte Message
+            else if( ( 0xC0 == st ) || ( 0xD0 == st ) || ( 0xF1 == status ) || ( 0xF3 == status ) ) // 2 Byte Message
             {
                 size = 2;
             }
@@ -594,17 +606,10 @@ namespace MidiAPIs
             int size = Marshal.SizeOf( typeof( MIDIHDR ) );
             MIDIHDR header = new MIDIHDR();
             header.dwReserved = new IntPtr[ RESERVEDLEN ];
-            // The pin is released as soon as this method returns, while the driver still holds
-            // lpData for incoming data, so the buffer can be moved under it.
-            GCHandle dataHandle = GCHandle.Alloc( midiInBuffer, GCHandleType.Pinned );
-            try
-            {
-                res = _midiInPrepareHeaderWithAddBuffer( handler, ref header, size, dataHandle );
-            }
-            finally
-            {
-                dataHandle.Free();
-            }
+            // The pin is held until midiInUnprepareHeader, as the driver holds lpData for incoming
+            // data until then.
+            midiInBufferHandle = GCHandle.Alloc( midiInBuffer, GCHandleType.Pinned );
+            res = _midiInPrepareHeaderWithAddBuffer( handler, ref header, size, midiInBufferHandle );
             // start to response for MIDI in message
             midiInStart( handler );
             return res;
@@ -617,18 +622,13 @@ namespace MidiAPIs
             int size = Marshal.SizeOf( typeof( MIDIHDR ) );
             MIDIHDR header = new MIDIHDR();
             header.dwReserved = new IntPtr[ RESERVEDLEN ];
-            GCHandle dataHandle = GCHandle.Alloc( midiInBuffer, GCHandleType.Pinned );
-            try
-            {
-                // release current 
-                res = midiInUnprepareHeader( handler, ref header, (uint)size );
-                if( MMSYSERR_NOERROR != res )return res;
-                res = _midiInPrepareHeaderWithAddBuffer( handler, ref header, size, dataHandle );
-            }
-            finally
-            {
-                dataHandle.Free();
-            }
+            // release current: the header the driver handed back
+            res = midiInUnprepareHeader( handler, midiInHeader, (uint)size );
+            if( MMSYSERR_NOERROR != res )return res;
+            Marshal.FreeHGlobal( midiInHeader );
+            midiInHeader = IntPtr.Zero;
+            // midiInBuffer is still pinned from midiInPrepareHeaderWithAddBuffer.
+            res = _midiInPrepareHeaderWithAddBuffer( handler, ref header, size, midiInBufferHandle );
             return res;
         }
 
@@ -645,13 +645,16 @@ namespace MidiAPIs
             if( MMSYSERR_NOERROR != res )return res;
             res = midiInReset( handler );
             if( MMSYSERR_NOERROR != res )return res;
-            MIDIHDR header = new MIDIHDR();
-            header.dwReserved = new IntPtr[ RESERVEDLEN ];
             res = midiInUnprepareHeader(
                 handler,
-                ref header,
+                midiInHeader,
                 (uint)Marshal.SizeOf( typeof( MIDIHDR ) )
                 );
+            if( MMSYSERR_NOERROR != res )return res;
+            // The driver is done with the header and the buffer.
+            Marshal.FreeHGlobal( midiInHeader );
+            midiInHeader = IntPtr.Zero;
+            midiInBufferHandle.Free();
             return res;
         }
 
@@ -686,11 +689,11 @@ namespace MidiAPIs
             }
 
             // The driver is given a copy of the header in unmanaged memory, because the managed
-            // struct could move; that copy is never freed here.
-            IntPtr ptr = midiHdrToIntPtr( header );
+            // struct could move; that copy is freed once it is unprepared.
+            midiInHeader = midiHdrToIntPtr( header );
             res = midiInAddBuffer(
                 handler,
-                ptr,
+                midiInHeader,
                 (uint)size
                 );
 
@@ -781,7 +784,6 @@ namespace MidiAPIs
             {
                 // lpData points into a pinned managed array, not AllocHGlobal memory, so it must
                 // not be freed with FreeHGlobal here.
-                Marshal.FreeHGlobal( header.lpData );
                 throw;
             }
             try
@@ -790,7 +792,6 @@ namespace MidiAPIs
             }
             catch( Exception )
             {
-                Marshal.FreeHGlobal( header.lpData );
                 Marshal.FreeHGlobal( headerPtr );
                 throw;
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using MidiAPIs;
 using Xunit;
 
@@ -32,6 +33,19 @@ namespace TorviTia.Tests
                 new byte[] { 0xF0, 0x7E, 0x7F, 0x09, 0x01, 0xF7 }, null }, received);
             Assert.Equal(0u, midi.MidiInDeviceReset());
             Assert.Equal(0u, midi.MidiInDeviceClose());
+            Assert.Equal(0u, midi.MidiOutDeviceClose());
+        }
+
+        [Fact]
+        public void SendLongMessageReturnsWhenTheDriverIsDoneOrNoPortIsOpen()
+        {
+            MidiAPI midi = new MidiAPI();
+            byte[] sysEx = { 0xF0, 0x7E, 0x7F, 0x09, 0x01, 0xF7 };
+            Assert.True(Task.Run(() => midi.SendLongMessage(sysEx)).Wait(5000), "hung with no port open");
+            Assert.Equal(0u, midi.MidiOutDeviceOpen(1));
+            // The stand-in marks the header done after midiOutLongMsg has returned.
+            Assert.True(Task.Run(() => midi.SendLongMessage(sysEx)).Wait(5000), "hung on the send");
+            Assert.Equal(new[] { "Loopback MIDI: open", "Loopback MIDI: F0 7E 7F 09 01 F7" }, Log());
             Assert.Equal(0u, midi.MidiOutDeviceClose());
         }
 
