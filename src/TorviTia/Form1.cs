@@ -151,6 +151,8 @@ namespace TorviTia
             // The delegate is kept in a field so it stays reachable while winmm calls it. The
             // native timer holds no managed reference.
             teh = TimerProc;
+            // Initialized once, so every tick locks the same critical section.
+            InitializeCriticalSection(out CriticalSection);
             // 33 slots, matching the track limit checked in SmfPlaySet.
             sTrk = new SmfTrack[33];
             FileNameBox.Text = "Click the [FileSelect] button to select a file.";
@@ -197,9 +199,18 @@ namespace TorviTia
                     myStream.Read(SMF, 0, (int)SmfSize);    // SMFをバイナリでSMF配列に読み込み 
                     myStream.Close();
 
-                    // 0 is success. 1 means a bad header or length, 3 a format above 1, 4 too many
-                    // tracks, and 17 a missing "MTrk".
-                    if (SmfPlaySet() == 0)                  // SMFの演奏アドレス設定
+                    // 0 is success. 1 means a bad header or length, or a file that ends before its
+                    // last track does, 3 a format above 1, 4 too many tracks, and 17 a missing "MTrk".
+                    int result;
+                    try
+                    {
+                        result = SmfPlaySet();
+                    }
+                    catch (IndexOutOfRangeException)
+                    {
+                        result = 1;
+                    }
+                    if (result == 0)                  // SMFの演奏アドレス設定
                     {
                         // Parsing leaves every nptr at its track end. ResetSequece rewinds them to
                         // tptr and reads each first event.
@@ -959,7 +970,6 @@ namespace TorviTia
         /// <param name="rsv2"></param>
         private void TimerProc(uint id, uint msg, ref uint userCtx, uint rsv1, uint rsv2)
         {
-            InitializeCriticalSection(out CriticalSection);
             EnterCriticalSection(ref CriticalSection);
             try
             {

@@ -64,10 +64,16 @@ namespace TorviTia.Tests
             Form1 form = Start();
             try
             {
-                SelectFile(form, WriteFile("good.dat", Smf(0, "00 90 3C 64 00 FF 2F 00")));
+                byte[] good = Smf(0, "00 90 3C 64 00 FF 2F 00");
+                SelectFile(form, WriteFile("good.dat", good));
                 Assert.Equal("<< good.dat >>", Get<TextBox>(form, "FileNameBox").Text);
                 Assert.Equal(Ready, Get<TextBox>(form, "LocationBox").Text);
                 Assert.True(Get<Button>(form, "PLAY").Enabled);
+
+                // Cut short before its end-of-track event.
+                SelectFile(form, WriteFile("short.dat", good.Take(good.Length - 3).ToArray()));
+                Assert.Equal("Cant play this SMF !", Get<TextBox>(form, "LocationBox").Text);
+                Assert.False(Get<Button>(form, "PLAY").Enabled);
 
                 SelectFile(form, WriteFile("text.dat", System.Text.Encoding.ASCII.GetBytes("not a MIDI file\n")));
                 Assert.Equal("Cant play this SMF !", Get<TextBox>(form, "LocationBox").Text);
