@@ -11,8 +11,7 @@
  * its own once its bytes would have crossed a MIDI cable, as a device's driver does after
  * midiOutLongMsg has returned.
  * Multimedia timer: timeSetEvent runs its handler on a thread of its own.
- * As in winmm.dll, the caps functions are exported in their wide form only (the ANSI form is not
- * needed here).
+ * As in winmm.dll, the caps functions are exported in their wide form (midiOutGetDevCapsW).
  * Structs are laid out as MidiAPI.cs declares them.
  */
 #include <pthread.h>
@@ -32,7 +31,6 @@
 #define TIMERR_NOCANDO 97
 #define MHDR_DONE 1
 #define MHDR_PREPARED 2
-#define MHDR_INQUEUE 4
 #define CALLBACK_TYPEMASK 0x00070000
 #define CALLBACK_FUNCTION 0x00030000
 #define MIM_DATA 0x3C3
@@ -299,7 +297,7 @@ static void *long_msg_done(void *arg)
     uint64_t ns = (uint64_t)hdr->dwBufferLength * 320000;
     struct timespec wire = { (time_t)(ns / 1000000000), (long)(ns % 1000000000) };
     nanosleep(&wire, NULL);
-    __atomic_store_n(&hdr->dwFlags, (hdr->dwFlags & ~MHDR_INQUEUE) | MHDR_DONE, __ATOMIC_RELEASE);
+    __atomic_or_fetch(&hdr->dwFlags, MHDR_DONE, __ATOMIC_RELEASE);
     return NULL;
 }
 
@@ -311,7 +309,6 @@ uint32_t midiOutLongMsg(void *handle, MIDIHDR *hdr, uint32_t size)
     if (!(hdr->dwFlags & MHDR_PREPARED)) return MIDIERR_UNPREPARED;
     log_port(id, NULL, hdr->lpData, hdr->dwBufferLength);
     loop_back(id, 0, hdr->lpData, hdr->dwBufferLength);
-    hdr->dwFlags = (hdr->dwFlags & ~MHDR_DONE) | MHDR_INQUEUE;
     pthread_t thread;
     if (pthread_create(&thread, NULL, long_msg_done, hdr) != 0) long_msg_done(hdr);
     else pthread_detach(thread);

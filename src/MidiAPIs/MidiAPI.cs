@@ -775,17 +775,7 @@ namespace MidiAPIs
 
         private IntPtr midiHdrToIntPtr( MIDIHDR header )
         {
-            IntPtr headerPtr;
-            try
-            {
-                headerPtr = Marshal.AllocHGlobal( Marshal.SizeOf( typeof( MIDIHDR ) ) );
-            }
-            catch( Exception )
-            {
-                // lpData points into a pinned managed array, not AllocHGlobal memory, so it must
-                // not be freed with FreeHGlobal here.
-                throw;
-            }
+            IntPtr headerPtr = Marshal.AllocHGlobal( Marshal.SizeOf( typeof( MIDIHDR ) ) );
             try
             {
                 Marshal.StructureToPtr( header, headerPtr, false );
