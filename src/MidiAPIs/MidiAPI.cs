@@ -1,5 +1,4 @@
 using System;
-using System.Windows.Forms;
 using System.Runtime.InteropServices;
 
 namespace MidiAPIs
@@ -14,8 +13,7 @@ namespace MidiAPIs
         //  delegate
         //---------------------------------
 
-        [System.Runtime.InteropServices.UnmanagedFunctionPointerAttribute(
-            System.Runtime.InteropServices.CallingConvention.StdCall)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         public delegate void CallBackDelegate(
             IntPtr hMidiIn,
             uint wMsg,
@@ -59,10 +57,10 @@ namespace MidiAPIs
             public uint    reserved;
             public uint    dwOffset;
             /// <summary>
-            /// Eight pointer-sized slots; RESERVEDLEN must match SizeConst or StructureToPtr will
-            /// fail when the array length differs.
+            /// Eight pointer-sized slots; the array must hold RESERVEDLEN of them or StructureToPtr
+            /// will fail.
             /// </summary>
-            [MarshalAs( UnmanagedType.ByValArray, SizeConst = 8 )]
+            [MarshalAs( UnmanagedType.ByValArray, SizeConst = RESERVEDLEN )]
             public IntPtr[]   dwReserved;
         }
 
@@ -197,7 +195,7 @@ namespace MidiAPIs
         [return: MarshalAs( UnmanagedType.U4 )]
         private static extern uint midiOutGetDevCaps(
             [MarshalAs( UnmanagedType.U4 )] uint uDeviceID,
-            // MIDIOUTCAPS* _again
+            // MIDIOUTCAPS*
             IntPtr lpMidiOutCaps,
             [MarshalAs( UnmanagedType.U4 )] uint cbMidiOutCaps );
 
@@ -206,7 +204,7 @@ namespace MidiAPIs
         [return: MarshalAs( UnmanagedType.U4 )]
         private static extern uint midiInGetDevCaps(
             [MarshalAs( UnmanagedType.U4 )] uint uDeviceID,
-            // MIDIINCAPS* _again
+            // MIDIINCAPS*
             IntPtr lpMidiInCaps,
             [MarshalAs( UnmanagedType.U4 )] uint cbMidiInCaps );
 
@@ -412,58 +410,48 @@ namespace MidiAPIs
         {
             // Cleared first so a failed open leaves the handle at zero instead of an older value.
             hMidiOut = IntPtr.Zero;
-            uint res =  midiOutOpen(
+            return midiOutOpen(
                 ref hMidiOut,
                 (uint)id,
                 null,
                 0,
-                0
+                CALLBACK_NULL
             );
-            return res;
         }
 
         public uint MidiInDeviceOpen( int id, CallBackDelegate CallBack )
         {
             hMidiIn = IntPtr.Zero;
-            // Wrapped in a new delegate and stored in the field; passing only the function pointer
-            // would let the delegate be collected while the port is still open.
-            callback = new CallBackDelegate( CallBack );
-            uint res = midiInOpen(
+            // Stored in the field; passing only the function pointer would let the delegate be
+            // collected while the port is still open.
+            callback = CallBack;
+            return midiInOpen(
                 ref hMidiIn,
                 (uint)id,
                 Marshal.GetFunctionPointerForDelegate( callback ),
                 IntPtr.Zero,
                 CALLBACK_FUNCTION
             );
-            return res;
         }
 
         public uint MidiOutDeviceReset()
         {
-            uint res;
-            res = midiOutReset( hMidiOut );
-            return res;
+            return midiOutReset( hMidiOut );
         }
 
         public uint MidiInDeviceReset()
         {
-            uint res;
-            res = midiInReset( hMidiIn );
-            return res;
+            return midiInReset( hMidiIn );
         }
 
         public uint MidiOutDeviceClose()
         {
-            uint res;
-            res = midiOutClose( hMidiOut );
-            return  res;
+            return midiOutClose( hMidiOut );
         }
 
         public uint MidiInDeviceClose()
         {
-            uint res;
-            res = midiInClose( hMidiIn );
-            return res;
+            return midiInClose( hMidiIn );
         }
 
         // Midi Out Message
@@ -574,15 +562,13 @@ namespace MidiAPIs
 
         public byte[] GetByteLongMsg( IntPtr dwParam )
         {
-            MIDIHDR mhdr = new MIDIHDR();
             // dwParam has to be the MIDIHDR address from MIM_LONGDATA.
-            mhdr = (MIDIHDR)Marshal.PtrToStructure(
+            MIDIHDR mhdr = (MIDIHDR)Marshal.PtrToStructure(
                 dwParam,
                 typeof( MIDIHDR )
             );
 
-            uint dlen;
-            dlen = mhdr.dwBytesRecorded;
+            uint dlen = mhdr.dwBytesRecorded;
 
             // Returns null, not an empty array, when the buffer came back with no data, which
             // happens when the input is reset.
@@ -635,9 +621,7 @@ namespace MidiAPIs
         public uint midiInUnprepareHeader()
         {
             uint res;
-            IntPtr handler;
-            
-            handler = hMidiIn;
+            IntPtr handler = hMidiIn;
 
             // Stop, then reset, so the driver hands back any queued buffer before it is
             // unprepared; unpreparing a buffer still in the queue fails.
@@ -716,14 +700,14 @@ namespace MidiAPIs
 
             // The result is ignored, so a bad id yields whatever the zeroed buffer marshals to,
             // such as an empty name and zero ids.
-            uint res = midiOutGetDevCaps(
+            midiOutGetDevCaps(
                 (uint)id,
                 ptr,
                 (uint)Marshal.SizeOf( typeof( MIDIOUTCAPS ) )
             );
 
             MIDIOUTCAPS ret = (MIDIOUTCAPS)Marshal.PtrToStructure(
-                handle.AddrOfPinnedObject(),
+                ptr,
                 typeof( MIDIOUTCAPS ) );
 
             // Freed only after PtrToStructure has copied the fields out of the pinned bytes.
@@ -740,14 +724,14 @@ namespace MidiAPIs
                 );
             IntPtr ptr = handle.AddrOfPinnedObject();
 
-            uint res = midiInGetDevCaps(
+            midiInGetDevCaps(
                 (uint)id,
                 ptr,
                 (uint)Marshal.SizeOf( typeof( MIDIINCAPS ) )
                 );
 
             MIDIINCAPS ret = (MIDIINCAPS)Marshal.PtrToStructure(
-                handle.AddrOfPinnedObject(),
+                ptr,
                 typeof( MIDIINCAPS ) );
 
             handle.Free();
@@ -759,17 +743,17 @@ namespace MidiAPIs
 
         private void MidiHeaderClear( MIDIHDR header )
         {
-            header.lpData = (IntPtr)0;
+            header.lpData = IntPtr.Zero;
             header.dwBufferLength = 0;
             header.dwBytesRecorded = 0;
-            header.dwUser = (IntPtr)0;
+            header.dwUser = IntPtr.Zero;
             header.dwFlags = 0;
             header.lpNext = 0;
             header.reserved = 0;
             header.dwOffset = 0;
             for( int id = 0; id < RESERVEDLEN; id++ )
             {
-                header.dwReserved[ id ] = (IntPtr)0;
+                header.dwReserved[ id ] = IntPtr.Zero;
             }
         }
 
