@@ -419,7 +419,7 @@ namespace TorviTia
             // Ticks per ms as a whole part plus a remainder in 1/60000 tick. At tempo 120 and
             // division 480, temp is 57600, so TicksPTM is 0 and TicksPTM_sub is 57600, about 0.96
             // tick per ms, or 960 ticks a second.
-            TicksPTM_sub = (uint)(temp % 60000);        // 60000で割った余り1ms以下を計算するため
+            TicksPTM_sub = temp % 60000;                // 60000で割った余り1ms以下を計算するため
             TicksPTM = temp / 60000;                    // 1ms 当たりのクロック数
         }
 
@@ -549,7 +549,7 @@ namespace TorviTia
         //------------------------------------------------------------------------------------
         private Boolean SmfPlayEvent(int trk)
         {
-            ulong @value;
+            ulong value;
             uint temp;
             Byte[] SysExMessage;
 
@@ -566,31 +566,31 @@ namespace TorviTia
                         // The 3-byte tempo is microseconds per quarter note. Reading by index
                         // leaves nptr unchanged, and the advance after the switch covers these
                         // bytes.
-                        @value = SMF[sTrk[trk].nptr];
-                        @value <<= 8;
-                        @value += SMF[sTrk[trk].nptr + 1];
-                        @value <<= 8;
-                        @value += SMF[sTrk[trk].nptr + 2];
-                        uS_PQN = (uint)@value;
+                        value = SMF[sTrk[trk].nptr];
+                        value <<= 8;
+                        value += SMF[sTrk[trk].nptr + 1];
+                        value <<= 8;
+                        value += SMF[sTrk[trk].nptr + 2];
+                        uS_PQN = (uint)value;
                         // BPM = 60,000,000 / microseconds per quarter. For example, 500000 gives
                         // 120. The clamp to 10..400 matches CalcClockStep.
-                        @value = 60000000 / @value;
-                        if (@value >= 400)
+                        value = 60000000 / value;
+                        if (value >= 400)
                         {
-                            @value = 400;
+                            value = 400;
                         }
-                        else if (@value < 10)
+                        else if (value < 10)
                         {
-                            @value = 10;
+                            value = 10;
                         }
-                        SmfTempo = (short)@value;
+                        SmfTempo = (short)value;
 
                         CalcClockStep();	                    // クロックステップを再計算する
                         break;
 
                     case 0x58:	                                // "FF 58 04 nn dd cc bb" 拍子記号指定
-                        Bpm_B = (uint)SMF[sTrk[trk].nptr];      // 拍子データの取り出し 分子
-                        Bpm_M = (uint)SMF[sTrk[trk].nptr + 1];  // 分母
+                        Bpm_B = SMF[sTrk[trk].nptr];            // 拍子データの取り出し 分子
+                        Bpm_M = SMF[sTrk[trk].nptr + 1];        // 分母
                         if (bClock == 0)
                         {
                             BeatMax = Bpm_B;
@@ -752,7 +752,7 @@ namespace TorviTia
 
             do
             {
-                val = (UInt32)SMF[sTrk[trk].nptr++];
+                val = SMF[sTrk[trk].nptr++];
                 // A variable-length number holds 7 bits per byte, and a set high bit means another
                 // byte follows. For example, 0x83 0x60 gives 3*128 + 96 = 480.
                 x = (x << 7) + (val & 0x7f);
@@ -795,7 +795,7 @@ namespace TorviTia
             }
 
             uint retVal = Midi.MidiOutDeviceOpen(iMidiOutDevice);             // MIDIデバイス指定
-            if (retVal != 0)                                                // エラーなら
+            if (retVal != MidiAPIs.MidiAPI.MMSYSERR_NOERROR)                  // エラーなら
             {
                 this.LocationBox.Text = "Open error ! errno = " + retVal;
                 return;
@@ -973,8 +973,7 @@ namespace TorviTia
             EnterCriticalSection(ref CriticalSection);
             try
             {
-                OnTimerEventHandler tef;
-                tef = SmfPlayProc;
+                OnTimerEventHandler tef = SmfPlayProc;
                 // The callback runs on a winmm thread. Invoke runs SmfPlayProc on the UI thread
                 // and waits for it, so controls are touched only there.
                 Invoke(tef);
